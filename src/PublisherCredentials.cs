@@ -3,10 +3,10 @@ namespace StreamLive;
 internal static class PublisherCredentials
 {
     public const string Host = "live.broadcast.example";
-    public const string PublishUrl = "rtmp://live.broadcast.example:1935/live";
+    public static string PublishUrl => Environment.GetEnvironmentVariable("STREAMLIVE_PUBLISH_URL") ?? "rtmp://live.broadcast.example:1935/live";
     public const string WebsiteUrl = "https://live.broadcast.example";
     public const string StatisticsUrl = "https://live.broadcast.example/statistik.html";
-    public const string StreamInfoUrl = "https://live.broadcast.example/api/stream-info";
+    public static string StreamInfoUrl => Environment.GetEnvironmentVariable("STREAMLIVE_STREAM_INFO_URL") ?? "https://live.broadcast.example/api/stream-info";
     public const string HlsPlaylistUrl = "https://live.broadcast.example/hls/live/index.m3u8";
     public const string User = "publisher";
     public const int StreamKeyLength = 12;
