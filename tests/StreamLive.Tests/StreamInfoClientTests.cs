@@ -46,6 +46,6 @@ public sealed class StreamInfoClientTests
             return (context.Request.HttpMethod, body);
         });
         await call();
-        return await served;
+        return await served.WaitAsync(TimeSpan.FromSeconds(20));
     }
 }
