@@ -149,6 +149,9 @@ internal static class Program
     /// </summary>
     private static Task WaitForEnterAsync() => Task.Run(Console.In.ReadLine);
 
+    /// <summary>
+    /// Liest eine ganzzahlige Option; fehlt sie, gilt der Standardwert.
+    /// </summary>
     private static bool TryGetNumber(Dictionary<string, string> options, string name, int defaultValue, out int value)
     {
         value = defaultValue;
@@ -185,6 +188,9 @@ internal static class Program
         return true;
     }
 
+    /// <summary>
+    /// Zeigt den Aufruf und meldet einen falschen Aufruf mit 2.
+    /// </summary>
     private static int PrintUsage()
     {
         Console.Error.WriteLine(Usage);
