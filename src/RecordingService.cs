@@ -41,7 +41,6 @@ internal sealed class RecordingService : IDisposable
         if (IsRunning)
             throw new InvalidOperationException("Die Aufnahme läuft bereits.");
 
-        var publishUrl = options.PublishUrl;
         // For example, 6000 kbps gives maxrate 6480k and bufsize 12000k.
         var bitrate = Math.Clamp(options.VideoBitrateKbps, 1000, 20000);
         var outputTargets = new List<string>();
@@ -69,7 +68,7 @@ internal sealed class RecordingService : IDisposable
         // Both tee option levels need escaping, so the colons inside fifo_options are written as
         // \\: in the argument. With onfail=ignore, a dropped server connection does not end the
         // local recording, and the fifo drops packets rather than stalling the encoder.
-        outputTargets.Add("[f=flv:onfail=ignore:use_fifo=1:fifo_options=drop_pkts_on_overflow=1\\\\:attempt_recovery=1\\\\:recover_any_error=1\\\\:recovery_wait_time=1\\\\:queue_size=900]" + EscapeTeeTarget(publishUrl));
+        outputTargets.Add("[f=flv:onfail=ignore:use_fifo=1:fifo_options=drop_pkts_on_overflow=1\\\\:attempt_recovery=1\\\\:recover_any_error=1\\\\:recovery_wait_time=1\\\\:queue_size=900]" + EscapeTeeTarget(options.PublishUrl));
 
         var tee = string.Join("|", outputTargets);
         var input = $"video={options.VideoDevice}";
