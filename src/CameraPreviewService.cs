@@ -44,8 +44,7 @@ internal sealed class CameraPreviewService : IDisposable
         {
             lock (_sync)
             {
-                var process = _process;
-                return process != null && !process.HasExited;
+                return _process != null && !_process.HasExited;
             }
         }
     }
@@ -59,11 +58,10 @@ internal sealed class CameraPreviewService : IDisposable
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
 
-            var current = _process;
             // A process that has already exited but has not yet been cleared by its monitor does
             // not block a restart. Its monitor then finds a different process in _process and
             // raises no Exited event for the old one.
-            if (current != null && !current.HasExited)
+            if (_process != null && !_process.HasExited)
             {
                 throw new InvalidOperationException("Die Kameravorschau läuft bereits.");
             }
